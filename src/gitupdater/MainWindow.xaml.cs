@@ -1,0 +1,37 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using static System.Net.WebRequestMethods;
+
+namespace gitupdater
+{
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+
+        private async void CheckForUpdates_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                ProgressBar.Visibility = Visibility.Visible;
+                ErrorMessage.Visibility = Visibility.Collapsed;
+
+
+                await GitHubUpdater.CheckForUpdatesAsync();
+            }
+            catch (Exception ex)
+            {
+                ProgressBar.Visibility = Visibility.Collapsed;
+                ErrorMessage.Visibility = Visibility.Visible;
+                ErrorMessage.Text = "Произошла ошибка: " + ex.Message;
+            }
+            finally
+            {
+                ProgressBar.Visibility = Visibility.Collapsed;
+            }
+        }
+    }
+}
