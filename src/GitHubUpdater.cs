@@ -9,6 +9,7 @@ public class GitHubUpdater
 {
     private static readonly string GitHubRepo = "sample-owner/GitUpdater";
     private static readonly string CurrentVersion = "v1.0.0";
+    private static readonly string GitHubApiUrl = Environment.GetEnvironmentVariable("GITHUB_API_URL") ?? "https://api.github.com";
 
     public static async Task CheckForUpdatesAsync()
     {
@@ -59,7 +60,7 @@ public class GitHubUpdater
     {
         try
         {
-            HttpResponseMessage response = await client.GetAsync($"https://api.github.com/repos/{GitHubRepo}/releases/latest");
+            HttpResponseMessage response = await client.GetAsync($"{GitHubApiUrl}/repos/{GitHubRepo}/releases/latest");
             response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsStringAsync();
         }

@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using GitHubApi;
+using Xunit;
+
+namespace GitUpdater.Tests
+{
+    public class GitHubUpdaterTests
+    {
+        private static readonly string Releases = Directory.CreateTempSubdirectory().FullName;
+        private static readonly string UpdatePath = Path.Combine(AppContext.BaseDirectory, "update");
+
+        static GitHubUpdaterTests()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            GitHubApiStub.Start(Releases, $"http://127.0.0.1:{port}/");
+            Environment.SetEnvironmentVariable("GITHUB_API_URL", $"http://127.0.0.1:{port}");
+        }
+
+        // Делает единственный релиз sample-owner/GitUpdater, убирает прежний update/ и возвращает папку релиза.
+        private static string Release(string tag)
+        {
+            string repo = Path.Combine(Releases, "sample-owner", "GitUpdater");
+            foreach (string path in new[] { repo, UpdatePath })
+            {
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
+            }
+            return Directory.CreateDirectory(Path.Combine(repo, tag)).FullName;
+        }
+
+        private static async Task<string> CheckAsync()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                await GitHubUpdater.CheckForUpdatesAsync();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public async Task SameTagIsUpToDate()
+        {
+            Release("v1.0.0");
+            Assert.Contains("Вы используете последнюю версию.", await CheckAsync());
+        }
+
+        [Fact]
+        public async Task NewTagDownloadsAndExtractsFirstAsset()
+        {
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(Release("v2.0.0"), "app.zip"), ZipArchiveMode.Create))
+            {
+                zip.CreateEntry("app.txt");
+            }
+
+            string output = await CheckAsync();
+
+            Assert.Contains("Обновление распаковано.", output);
+            Assert.True(File.Exists(Path.Combine(UpdatePath, "app.txt")));
+            Assert.Contains("Обновляющий файл не найден.", output);
+        }
+
+        [Fact]
+        public async Task NewTagWithoutAssetsUsesZipball()
+        {
+            string tag = Release("v2.0.0");
+            Directory.CreateDirectory(Path.Combine(tag, "src"));
+            File.WriteAllText(Path.Combine(tag, "src", "main.txt"), "v2");
+
+            await CheckAsync();
+
+            Assert.Equal("v2", File.ReadAllText(Path.Combine(UpdatePath, "src", "main.txt")));
+        }
+
+        [Fact]
+        public async Task MissingReleaseIsReported()
+        {
+            Directory.Delete(Release("v1.0.0"));
+
+            string output = await CheckAsync();
+
+            Assert.Contains("Ошибка при получении данных с GitHub:", output);
+            Assert.Contains("Произошла ошибка при проверке обновлений: Не удалось получить данные о последнем релизе.", output);
+        }
+    }
+}
