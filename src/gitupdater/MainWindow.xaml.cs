@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using static System.Net.WebRequestMethods;
@@ -20,7 +21,10 @@ namespace gitupdater
                 ErrorMessage.Visibility = Visibility.Collapsed;
 
 
+                StringWriter output = new StringWriter();
+                Console.SetOut(output);
                 await GitHubUpdater.CheckForUpdatesAsync();
+                VersionInfo.Text = output.ToString();
             }
             catch (Exception ex)
             {
