@@ -40,18 +40,22 @@ public class GitHubUpdater
             catch (HttpRequestException ex)
             {
                 Console.WriteLine($"Ошибка при подключении к GitHub API: {ex.Message}");
+                throw;
             }
             catch (UnauthorizedAccessException ex)
             {
                 Console.WriteLine($"Ошибка доступа к файлам или директориям: {ex.Message}");
+                throw;
             }
             catch (FileNotFoundException ex)
             {
                 Console.WriteLine($"Файл обновления не найден: {ex.Message}");
+                throw;
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"Произошла ошибка при проверке обновлений: {ex.Message}");
+                throw;
             }
         }
     }
@@ -109,6 +113,7 @@ public class GitHubUpdater
         catch (Exception ex)
         {
             Console.WriteLine($"Ошибка при загрузке или установке обновления: {ex.Message}");
+            throw;
         }
     }
 

@@ -38,27 +38,22 @@ namespace GitUpdater.Tests
             return Directory.CreateDirectory(Path.Combine(repo, tag)).FullName;
         }
 
-        private static async Task<string> CheckAsync()
+        // Возвращает вывод проверки в Console и исключение, которое она передала вызывающему (или null).
+        private static async Task<(string Output, Exception Error)> CheckAsync()
         {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
-            try
-            {
-                await GitHubUpdater.CheckForUpdatesAsync();
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
+            Exception error = await Record.ExceptionAsync(GitHubUpdater.CheckForUpdatesAsync);
+            Console.SetOut(console);
+            return (output.ToString(), error);
         }
 
         [Fact]
         public async Task SameTagIsUpToDate()
         {
             Release("v1.0.0");
-            Assert.Contains("Вы используете последнюю версию.", await CheckAsync());
+            Assert.Contains("Вы используете последнюю версию.", (await CheckAsync()).Output);
         }
 
         [Fact]
@@ -69,11 +64,12 @@ namespace GitUpdater.Tests
                 zip.CreateEntry("app.txt");
             }
 
-            string output = await CheckAsync();
+            (string output, Exception error) = await CheckAsync();
 
             Assert.Contains("Обновление распаковано.", output);
             Assert.True(File.Exists(Path.Combine(UpdatePath, "app.txt")));
             Assert.Contains("Обновляющий файл не найден.", output);
+            Assert.IsType<FileNotFoundException>(error);
         }
 
         [Fact]
@@ -93,10 +89,11 @@ namespace GitUpdater.Tests
         {
             Directory.Delete(Release("v1.0.0"));
 
-            string output = await CheckAsync();
+            (string output, Exception error) = await CheckAsync();
 
             Assert.Contains("Ошибка при получении данных с GitHub:", output);
             Assert.Contains("Произошла ошибка при проверке обновлений: Не удалось получить данные о последнем релизе.", output);
+            Assert.Equal("Не удалось получить данные о последнем релизе.", Assert.IsType<Exception>(error).Message);
         }
     }
 }
