@@ -107,7 +107,9 @@ public class GitHubUpdater
         {
             await DownloadFileAsync(url, tempFile);
             ExtractZip(tempFile, extractPath);
-            await RunUpdaterAsync(extractPath);
+            // Архив репозитория (zipball) держит всё в одной папке верхнего уровня: обновление лежит в ней.
+            string[] extracted = Directory.GetFileSystemEntries(extractPath);
+            await RunUpdaterAsync(extracted.Length == 1 && Directory.Exists(extracted[0]) ? extracted[0] : extractPath);
             Environment.Exit(0);
         }
         catch (Exception ex)

@@ -68,11 +68,12 @@ namespace GitHubApi
                 });
                 Send(context, Encoding.UTF8.GetBytes(json));
             }
-            else if (parts.Length == 5 && parts[3] == "zipball" && Directory.Exists(tag))
+            else if (parts.Length == 5 && parts[3] == "zipball" && Directory.Exists(Path.Combine(tag, "source")))
             {
+                // Как у GitHub, архив исходников держит всё в одной папке верхнего уровня.
                 using (MemoryStream zip = new MemoryStream())
                 {
-                    ZipFile.CreateFromDirectory(tag, zip, CompressionLevel.Optimal, false);
+                    ZipFile.CreateFromDirectory(Path.Combine(tag, "source"), zip, CompressionLevel.Optimal, true);
                     Send(context, zip.ToArray());
                 }
             }

@@ -75,13 +75,15 @@ namespace GitUpdater.Tests
         [Fact]
         public async Task NewTagWithoutAssetsUsesZipball()
         {
-            string tag = Release("v2.0.0");
-            Directory.CreateDirectory(Path.Combine(tag, "src"));
-            File.WriteAllText(Path.Combine(tag, "src", "main.txt"), "v2");
+            string source = Path.Combine(Release("v2.0.0"), "source");
+            Directory.CreateDirectory(Path.Combine(source, "src"));
+            File.WriteAllText(Path.Combine(source, "src", "main.txt"), "v2");
+            File.WriteAllText(Path.Combine(source, "Updater.exe"), "");
 
-            await CheckAsync();
+            string output = (await CheckAsync()).Output;
 
-            Assert.Equal("v2", File.ReadAllText(Path.Combine(UpdatePath, "src", "main.txt")));
+            Assert.Equal("v2", File.ReadAllText(Path.Combine(UpdatePath, "source", "src", "main.txt")));
+            Assert.DoesNotContain("Обновляющий файл не найден.", output);
         }
 
         [Fact]
