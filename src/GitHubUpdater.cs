@@ -77,14 +77,14 @@ public class GitHubUpdater
 
     private static string ExtractVersionFromRelease(string releaseData)
     {
-        var doc = JsonDocument.Parse(releaseData);
+        using var doc = JsonDocument.Parse(releaseData);
         var root = doc.RootElement;
         return root.GetProperty("tag_name").GetString();
     }
 
     private static string ExtractDownloadUrlFromRelease(string releaseData)
     {
-        var doc = JsonDocument.Parse(releaseData);
+        using var doc = JsonDocument.Parse(releaseData);
         var root = doc.RootElement;
 
         // Пробуем получить ссылку на скачивание из ассетов (если есть)
